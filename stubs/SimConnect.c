@@ -18,8 +18,8 @@
 typedef struct {
     char names[MAX_DATA][128];
     uint32_t count, requestId, defineId;
-    int requested, openSent, framesSent;
-    struct timespec lastFrame;
+    int requested, openSent;
+    struct timespec lastFrame; /* zero at first, so the first frame goes out at once */
     unsigned char msg[DATA_OFFSET + 8 * MAX_DATA + 256];
 } Sim;
 
@@ -103,7 +103,7 @@ int32_t SimConnect_GetNextDispatch(void *hSimConnect, void **ppData, uint32_t *p
     } else if (!Running()) {
         size = 12;
         Header(s, size, RECV_ID_QUIT);
-    } else if (s->requested && (!s->framesSent || elapsed >= 1.0)) {
+    } else if (s->requested && elapsed >= 1.0) {
         size = DATA_OFFSET + 8 * s->count;
         Header(s, size, RECV_ID_SIMOBJECT_DATA);
         memcpy(s->msg + 12, &s->requestId, 4);
@@ -112,7 +112,6 @@ int32_t SimConnect_GetNextDispatch(void *hSimConnect, void **ppData, uint32_t *p
             double v = ReadVariable(s->names[i]);
             memcpy(s->msg + DATA_OFFSET + 8 * i, &v, 8);
         }
-        s->framesSent = 1;
         s->lastFrame = now;
     } else {
         *ppData = NULL;
