@@ -34,16 +34,14 @@ static int Running(void)
 }
 
 /* The value of the line "name=value" in the state file; 0 when the line is missing. */
-static double ReadVariable(const char *name)
+static double ReadVariable(FILE *f, const char *name)
 {
     char line[512];
     double value = 0;
     size_t len = strlen(name);
-    FILE *f = fopen(StateFile(), "r");
-    if (!f) return 0;
+    rewind(f);
     while (fgets(line, sizeof line, f))
         if (strncmp(line, name, len) == 0 && line[len] == '=') value = strtod(line + len + 1, NULL);
-    fclose(f);
     return value;
 }
 
@@ -94,13 +92,14 @@ int32_t SimConnect_GetNextDispatch(void *hSimConnect, void **ppData, uint32_t *p
     struct timespec now;
     clock_gettime(CLOCK_MONOTONIC, &now);
     double elapsed = (now.tv_sec - s->lastFrame.tv_sec) + (now.tv_nsec - s->lastFrame.tv_nsec) / 1e9;
-    uint32_t size;
+    uint32_t size = 0;
+    FILE *f = NULL; /* the state file, opened once so that a frame reads one version of it */
     if (!s->openSent) {
         size = 12 + 256;
         Header(s, size, RECV_ID_OPEN);
         strcpy((char *)s->msg + 12, "SimConnect stand-in");
         s->openSent = 1;
-    } else if (!Running()) {
+    } else if (!(f = fopen(StateFile(), "r"))) {
         size = 12;
         Header(s, size, RECV_ID_QUIT);
     } else if (s->requested && elapsed >= 1.0) {
@@ -109,16 +108,13 @@ int32_t SimConnect_GetNextDispatch(void *hSimConnect, void **ppData, uint32_t *p
         memcpy(s->msg + 12, &s->requestId, 4);
         memcpy(s->msg + 20, &s->defineId, 4);
         for (uint32_t i = 0; i < s->count; i++) {
-            double v = ReadVariable(s->names[i]);
+            double v = ReadVariable(f, s->names[i]);
             memcpy(s->msg + DATA_OFFSET + 8 * i, &v, 8);
         }
         s->lastFrame = now;
-    } else {
-        *ppData = NULL;
-        *pcbData = 0;
-        return E_FAIL;
     }
-    *ppData = s->msg;
+    if (f) fclose(f);
+    *ppData = size ? s->msg : NULL; /* size 0: the queue is empty */
     *pcbData = size;
-    return 0;
+    return size ? 0 : E_FAIL;
 }
