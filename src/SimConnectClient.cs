@@ -179,15 +179,14 @@ namespace BellaTra
             // Registration order must match the Variables rows and the v[] indices in Poll,
             // because the data is read back purely by position.
             for (int i = 0; i < Variables.GetLength(0); i++) {
-                // Define ID 1 and request ID 1 here must match DEFINE_POSITION and
-                // REQUEST_POSITION; every field is registered as FLOAT64, so the bool "SIM ON
-                // GROUND" also arrives as a double.
-                SimConnect_AddToDataDefinition(h, 1u, Variables[i, 0], Variables[i, 1],
+                // Every field is registered as FLOAT64, so the bool "SIM ON GROUND" also arrives
+                // as a double.
+                SimConnect_AddToDataDefinition(h, DEFINE_POSITION, Variables[i, 0], Variables[i, 1],
                     DATATYPE_FLOAT64, 0f, UNUSED);
             }
             // Asks for the user aircraft's data once per second; Poll keeps only the newest frame
             // of each batch.
-            SimConnect_RequestDataOnSimObject(h, 1u, 1u, OBJECT_ID_USER,
+            SimConnect_RequestDataOnSimObject(h, REQUEST_POSITION, DEFINE_POSITION, OBJECT_ID_USER,
                 PERIOD_SECOND, 0u, 0u, 0u, 0u);
             // The handle is stored last, so IsConnected only becomes true once the definition and
             // request are in place.
