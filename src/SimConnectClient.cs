@@ -107,8 +107,8 @@ namespace BellaTra
 
         public bool IsConnected => handle != IntPtr.Zero;
 
-        private string s_simulatorName;
-        public string SimulatorName { get => s_simulatorName; private set => s_simulatorName = value; }
+        private string simulatorName;
+        public string SimulatorName { get => simulatorName; private set => simulatorName = value; }
 
         /// <summary>
         /// 把本机所有可能的 SimConnect.dll 路径枚举出来 —— 顺序先程序目录、再 SDK 环境变量
