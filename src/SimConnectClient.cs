@@ -122,7 +122,7 @@ namespace BellaTra
             // Each set SDK variable yields its own candidate; an unset or empty variable is
             // skipped.
             foreach (string env in new string[] { "MSFS_SDK", "MSFS2024_SDK" }) {
-                string d = System.Environment.GetEnvironmentVariable(env);
+                string d = Environment.GetEnvironmentVariable(env);
                 if (!string.IsNullOrEmpty(d))
                     yield return Path.Combine(d, "SimConnect SDK", "lib", "SimConnect.dll");
             }
@@ -224,7 +224,7 @@ namespace BellaTra
                 // The payload holds one 8-byte double per variable starting at byte 40, so 7
                 // variables need at least 40 + 7*8 = 96 bytes; shorter messages are skipped rather
                 // than read past their end.
-                if (dwID == RECV_ID_SIMOBJECT_DATA && (long)cbData >= SIMOBJECT_DATA_OFFSET + 8 * Variables.GetLength(0)) {
+                if (dwID == RECV_ID_SIMOBJECT_DATA && cbData >= SIMOBJECT_DATA_OFFSET + 8 * Variables.GetLength(0)) {
                     double[] v = new double[Variables.GetLength(0)];
                     // Copies all seven doubles in one call; v[0]..v[6] follow the Variables table
                     // order.
